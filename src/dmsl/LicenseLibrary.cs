@@ -20,7 +20,7 @@ namespace dmsl
     {
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
 
-        private static string urlLicFiles = "https://licenses.example/api/license-files-v2/";
+        private static string urlLicFiles => Environment.GetEnvironmentVariable("DMSL_LICENSE_FILES_URL") ?? "https://licenses.example/api/license-files-v2/";
         private static int downloadFileTimeout = 3000;
 
         public enum Statuses
