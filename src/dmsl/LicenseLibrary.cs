@@ -1,6 +1,5 @@
 using DMSHelper;
 using NLog;
-using NLog.LayoutRenderers;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -10,7 +9,6 @@ using System.Management;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 
 
