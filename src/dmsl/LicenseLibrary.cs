@@ -66,13 +66,13 @@ namespace dmsl
 
         public class LicenseFile
         {
-            [Newtonsoft.Json.JsonProperty("client")]
+            [JsonProperty("client")]
             public ClientProperties Client { get; set; }
 
-            [Newtonsoft.Json.JsonProperty("license_codes")]
+            [JsonProperty("license_codes")]
             public List<LicenseProperties> Licenses { get; set; }
 
-            [Newtonsoft.Json.JsonProperty("generatedDtTm")]
+            [JsonProperty("generatedDtTm")]
             public DateTime GeneratedTimeUtc { get; set; }
 
             public LicenseProperties GetLicenseById(string licenseID)
@@ -102,35 +102,35 @@ namespace dmsl
         {
             public string Id { get; set; }
 
-            [Newtonsoft.Json.JsonProperty("email")]
+            [JsonProperty("email")]
             public string EmailAddressEncoded { get; set; }
             public string EmailAddress { get { return PrivateDataDecode(EmailAddressEncoded); } }
 
-            [Newtonsoft.Json.JsonProperty("company_name")]
+            [JsonProperty("company_name")]
             public string CompanyName { get; set; }
 
-            [Newtonsoft.Json.JsonProperty("username")]
+            [JsonProperty("username")]
             public string UsernameEncoded { get; set; }
             public string Username { get { return PrivateDataDecode(UsernameEncoded); } }
         }
 
         public class LicenseProperties
         {
-            [Newtonsoft.Json.JsonProperty("license_id")]
+            [JsonProperty("license_id")]
             public string LicenseId { get; set; }
 
-            [Newtonsoft.Json.JsonProperty("license_name")]
+            [JsonProperty("license_name")]
             public string DescriptionEncoded { get; set; }
 
             public string Description { get { return PrivateDataDecode(DescriptionEncoded); } }
 
-            [Newtonsoft.Json.JsonProperty("hardware_code")]
+            [JsonProperty("hardware_code")]
             public string HardwareCode { get; set; }
 
-            [Newtonsoft.Json.JsonProperty("packages")]
+            [JsonProperty("packages")]
             public List<string> Packages { get; set; }
 
-            [Newtonsoft.Json.JsonProperty("dms_modules")]
+            [JsonProperty("dms_modules")]
             public List<ModuleProperties> Modules { get; set; }
 
             public ModuleProperties GetModuleByName(string moduleName)
@@ -141,22 +141,22 @@ namespace dmsl
 
         public class ModuleProperties
         {
-            [Newtonsoft.Json.JsonProperty("dms_module")]
+            [JsonProperty("dms_module")]
             public string Name { get; set; }
 
-            [Newtonsoft.Json.JsonProperty("start_date_time")]
+            [JsonProperty("start_date_time")]
             public DateTime StartDtTmUtc { get; set; }
 
-            [Newtonsoft.Json.JsonProperty("validity_date_time")]
+            [JsonProperty("validity_date_time")]
             public DateTime ValidityDtTmUtc { get; set; }
 
-            [Newtonsoft.Json.JsonProperty("expiration_date_time")]
+            [JsonProperty("expiration_date_time")]
             public DateTime ExpirationDtTmUtc { get; set; }
 
-            [Newtonsoft.Json.JsonProperty("maintenance_date_time")]
+            [JsonProperty("maintenance_date_time")]
             public DateTime MaintenanceDtTmUtc { get; set; }
 
-            [Newtonsoft.Json.JsonProperty("number_of_licenses")]
+            [JsonProperty("number_of_licenses")]
             public int NumberOfLicenses { get; set; }
 
             public bool IsValid { get; set; }
